@@ -1,0 +1,73 @@
+using System;
+using System.Text;
+using System.IO;
+using System.Windows.Forms;
+
+namespace PrintService.Common
+{
+    /// <summary>
+    /// Static text file helpers that always use the GB2312 code page.
+    /// </summary>
+    public class File
+    {
+        public File()
+        {
+
+        }
+
+        /// <summary>
+        /// 读取本地文本
+        /// </summary>
+        /// <param name="fileName">本地文件路径</param>
+        /// <returns>文本内容</returns>
+        public static string ReadText(string fileName)
+        {
+            string content = "";
+            StreamReader sr = null;
+            try
+            {
+                sr = new StreamReader(fileName, Encoding.GetEncoding("gb2312"));
+                content = sr.ReadToEnd();
+            }
+            catch (Exception e)
+            {
+                // On failure the exception message is returned as if it were file content, so
+                // callers cannot tell an error from text.
+                content = e.Message;
+            }
+            finally
+            {
+                if (sr != null)
+                    sr.Close();
+            }
+            return content;
+        }
+
+
+        /// <summary>
+        /// 写到本地文本
+        /// </summary>
+        /// <param name="fileName">本地文件路径</param>
+        /// <param name="Text">文本内容</param>
+        /// <param name="App">是否追加</param>
+        public static void WriteText(string fileName, string Text, bool App)
+        {
+            // App true appends and false overwrites. Any write error is silently ignored.
+            StreamWriter sw = null;
+            try
+            {
+                sw = new StreamWriter(fileName, App, Encoding.GetEncoding("GB2312"));
+                sw.Write(Text);
+            }
+            catch (Exception e)
+            {
+
+            }
+            finally
+            {
+                if (sw != null)
+                    sw.Close();
+            }
+        }
+    }
+}
