@@ -49,6 +49,12 @@ namespace PrintService
                 socket.OnMessage = message =>
                 {
                     var printResult = printFormat(message);
+                    socket.Send(JsonConvert.SerializeObject(new Result
+                    {
+                        IsSuccess = printResult == "打印成功" ? 0 : 1,
+                        Type = 2,
+                        Msg = printResult
+                    }));
                 };
             });
 

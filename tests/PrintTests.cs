@@ -24,6 +24,7 @@ namespace PrintService.Tests
             {
                 Assert.Equal("{\"IsSuccess\":0,\"Type\":1,\"Msg\":210}", client.Next());
                 client.Send("小票 No.1\n合计 12.50");
+                Assert.Equal("{\"IsSuccess\":0,\"Type\":2,\"Msg\":\"打印成功\"}", client.Next(10000));
 
                 string pdf = null;
                 for (int i = 0; i < 40 && pdf == null; i++)
