@@ -171,7 +171,7 @@ namespace PrintService
             foreach (byte b in buf)
             {
                 //转换成16进制
-                string str = Convert.ToString(b, 16).ToUpper(); //16进制，且字母大写
+                string str = Convert.ToString(b, 16).PadLeft(2, '0').ToUpper(); //16进制两位，且字母大写
                 sb.Append(str);
             }
 
