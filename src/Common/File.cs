@@ -19,7 +19,7 @@ namespace PrintService.Common
         /// 读取本地文本
         /// </summary>
         /// <param name="fileName">本地文件路径</param>
-        /// <returns>文本内容</returns>
+        /// <returns>文本内容, 读取失败时为null</returns>
         public static string ReadText(string fileName)
         {
             string content = "";
@@ -29,11 +29,9 @@ namespace PrintService.Common
                 sr = new StreamReader(fileName, Encoding.GetEncoding("gb2312"));
                 content = sr.ReadToEnd();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                // On failure the exception message is returned as if it were file content, so
-                // callers cannot tell an error from text.
-                content = e.Message;
+                content = null;
             }
             finally
             {
