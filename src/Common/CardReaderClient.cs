@@ -12,6 +12,8 @@ namespace PrintService.Common
     /// </summary>
     public class CardReaderClient
     {
+        // Guards the poll thread's start, and every reader call, so a command never uses the
+        // reader while it is being read.
         private static readonly object obj = new object();
 
         private volatile bool isInit = false;
@@ -71,7 +73,12 @@ namespace PrintService.Common
                 if (isCanRead && reader != null)
                 {
                     string msg = "";
-                    string cardCode = reader.ReadCard(out msg);
+                    string cardCode;
+                    lock (obj)
+                    {
+                        cardCode = reader.ReadCard(out msg);
+                    }
+
                     // Only non-empty codes are pushed; failed or empty reads send nothing, unlike
                     // the door-lock client.
                     if (!string.IsNullOrEmpty(cardCode))
@@ -138,7 +145,11 @@ namespace PrintService.Common
                     bool isSuccess = false;
                     try
                     {
-                        isSuccess = cardReader.SetCard(msg, out resultMsg);
+                        lock (obj)
+                        {
+                            isSuccess = cardReader.SetCard(msg, out resultMsg);
+                        }
+
                         if (isSuccess)
                         {
                             response.IsError = false;
@@ -169,7 +180,11 @@ namespace PrintService.Common
                     isCanRead = false;
                     try
                     {
-                        isSuccess = cardReader.ClearCard(out resultMsg);
+                        lock (obj)
+                        {
+                            isSuccess = cardReader.ClearCard(out resultMsg);
+                        }
+
                         if (isSuccess)
                         {
                             response.IsError = false;
@@ -178,7 +193,12 @@ namespace PrintService.Common
                             // GetQrCode's own message is discarded.
                             if (!string.IsNullOrEmpty(msg))
                             {
-                                var qrCodeUrl = cardReader.GetQrCode(msg, out resultMsg);
+                                string qrCodeUrl;
+                                lock (obj)
+                                {
+                                    qrCodeUrl = cardReader.GetQrCode(msg, out resultMsg);
+                                }
+
                                 response.Msg = qrCodeUrl;
                             }
                         }
@@ -208,7 +228,12 @@ namespace PrintService.Common
                     // Polling is paused around the QR lookup and resumed afterwards.
                     isCanRead = false;
 
-                    var qrUrl = cardReader.GetQrCode(msg, out resultMsg);
+                    string qrUrl;
+                    lock (obj)
+                    {
+                        qrUrl = cardReader.GetQrCode(msg, out resultMsg);
+                    }
+
                     // Msg holds a JSON string inside the JSON response, so clients must parse it a
                     // second time.
                     response.Msg = JsonConvert.SerializeObject(new {shortSlinkCode = msg, qrCodeUrl = qrUrl});

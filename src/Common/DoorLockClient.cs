@@ -12,6 +12,8 @@ namespace PrintService.Common
     /// </summary>
     public class DoorLockClient
     {
+        // Guards the poll thread's start, and every encoder call, so a command never uses the
+        // encoder while it is being read.
         private static readonly object obj = new object();
 
         private volatile bool isInit = false;
@@ -29,7 +31,12 @@ namespace PrintService.Common
             // Polling stays off after Init until a StartReadCard message turns it back on.
             isCanRead = false;
             doorLockReader = new YFDoorLockReader(dlsCoID);
-            bool isSuccess = doorLockReader.InitializeUSB();
+            bool isSuccess;
+            lock (obj)
+            {
+                isSuccess = doorLockReader.InitializeUSB();
+            }
+
             if (!isSuccess)
             {
                 // A failed USB init drops the reader, so card commands answer "not initialized"
@@ -66,7 +73,12 @@ namespace PrintService.Common
                 if (isCanRead && reader != null)
                 {
                     string msg;
-                    bool isSuccess = reader.ReadCard(out msg);
+                    bool isSuccess;
+                    lock (obj)
+                    {
+                        isSuccess = reader.ReadCard(out msg);
+                    }
+
                     // Failed reads, such as no card on the encoder, are sent too, with IsError
                     // true, every 600 ms.
                     if (WebSockets.Count > 0)
@@ -145,7 +157,12 @@ namespace PrintService.Common
                     }
                     else
                     {
-                        bool isSuccess = doorLockReader.GuestCard(req.LockNo, req.ETime, out resultMsg);
+                        bool isSuccess;
+                        lock (obj)
+                        {
+                            isSuccess = doorLockReader.GuestCard(req.LockNo, req.ETime, out resultMsg);
+                        }
+
                         if (isSuccess)
                         {
                             response.IsError = false;
@@ -170,7 +187,12 @@ namespace PrintService.Common
                     }
 
                     isCanRead = false;
-                    bool isSuccess2 = doorLockReader.CardErase(out resultMsg);
+                    bool isSuccess2;
+                    lock (obj)
+                    {
+                        isSuccess2 = doorLockReader.CardErase(out resultMsg);
+                    }
+
                     if (isSuccess2)
                     {
                         response.IsError = false;
