@@ -189,8 +189,8 @@ namespace PrintService.Common
                         {
                             response.IsError = false;
                             response.Msg = "销卡成功";
-                            // A non-empty msg replaces the success text with the QR code result.
-                            // GetQrCode's own message is discarded.
+                            // A non-empty msg replaces the success text with the QR code result,
+                            // or with GetQrCode's error.
                             if (!string.IsNullOrEmpty(msg))
                             {
                                 string qrCodeUrl;
@@ -199,7 +199,8 @@ namespace PrintService.Common
                                     qrCodeUrl = cardReader.GetQrCode(msg, out resultMsg);
                                 }
 
-                                response.Msg = qrCodeUrl;
+                                response.IsError = string.IsNullOrEmpty(qrCodeUrl);
+                                response.Msg = response.IsError ? resultMsg : qrCodeUrl;
                             }
                         }
                         else
@@ -235,8 +236,11 @@ namespace PrintService.Common
                     }
 
                     // Msg holds a JSON string inside the JSON response, so clients must parse it a
-                    // second time.
-                    response.Msg = JsonConvert.SerializeObject(new {shortSlinkCode = msg, qrCodeUrl = qrUrl});
+                    // second time. A failed lookup answers with its error instead.
+                    response.IsError = string.IsNullOrEmpty(qrUrl);
+                    response.Msg = response.IsError
+                        ? resultMsg
+                        : JsonConvert.SerializeObject(new {shortSlinkCode = msg, qrCodeUrl = qrUrl});
 
                     isCanRead = true;
                     break;
