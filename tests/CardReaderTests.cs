@@ -56,6 +56,7 @@ namespace PrintService.Tests
             new CardReaderClient().HandleMessage(command, "");
             string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Error.log");
             Assert.Contains(command, System.IO.File.ReadAllText(log, Encoding.GetEncoding("gb2312")));
+            Assert.Null(PrintService.Common.File.ReadText(log + ".missing"));
 
             System.IO.File.Delete(program.LockerCard);
             using (var client = new Client(6971))
