@@ -18,6 +18,9 @@ namespace PrintService.Common
 
         private readonly Func<string, byte[], int> getQrCode;
 
+        // One SDK call at a time, so a command never uses the reader while the poll reads it.
+        private static readonly object device = new object();
+
 
         protected CardReader(Func<byte[], int> readCard, Func<string, int> writeCard, Func<int> clearCard,
             Func<string, byte[], int> getQrCode)
@@ -63,7 +66,12 @@ namespace PrintService.Common
             resultMsg = "";
             try
             {
-                int checkResult = sdkCall();
+                int checkResult;
+                lock (device)
+                {
+                    checkResult = sdkCall();
+                }
+
                 if (checkResult != 0)
                 {
                     resultMsg = failure + ", 错误代号为: " + checkResult.ToString();

@@ -12,8 +12,6 @@ namespace PrintService.Common
     /// </summary>
     public class CardReaderClient
     {
-        // Guards the poll thread's start, and every reader call, so a command never uses the
-        // reader while it is being read.
         private static readonly object obj = new object();
 
         private volatile bool isInit = false;
@@ -73,12 +71,7 @@ namespace PrintService.Common
                 if (isCanRead && reader != null)
                 {
                     string msg = "";
-                    string cardCode;
-                    lock (obj)
-                    {
-                        cardCode = reader.ReadCard(out msg);
-                    }
-
+                    string cardCode = reader.ReadCard(out msg);
                     // Only non-empty codes are pushed; failed or empty reads send nothing, unlike
                     // the door-lock client.
                     if (!string.IsNullOrEmpty(cardCode))
@@ -145,11 +138,7 @@ namespace PrintService.Common
                     bool isSuccess = false;
                     try
                     {
-                        lock (obj)
-                        {
-                            isSuccess = cardReader.SetCard(msg, out resultMsg);
-                        }
-
+                        isSuccess = cardReader.SetCard(msg, out resultMsg);
                         if (isSuccess)
                         {
                             response.IsError = false;
@@ -180,11 +169,7 @@ namespace PrintService.Common
                     isCanRead = false;
                     try
                     {
-                        lock (obj)
-                        {
-                            isSuccess = cardReader.ClearCard(out resultMsg);
-                        }
-
+                        isSuccess = cardReader.ClearCard(out resultMsg);
                         if (isSuccess)
                         {
                             response.IsError = false;
@@ -193,12 +178,7 @@ namespace PrintService.Common
                             // or with GetQrCode's error.
                             if (!string.IsNullOrEmpty(msg))
                             {
-                                string qrCodeUrl;
-                                lock (obj)
-                                {
-                                    qrCodeUrl = cardReader.GetQrCode(msg, out resultMsg);
-                                }
-
+                                var qrCodeUrl = cardReader.GetQrCode(msg, out resultMsg);
                                 response.IsError = string.IsNullOrEmpty(qrCodeUrl);
                                 response.Msg = response.IsError ? resultMsg : qrCodeUrl;
                             }
@@ -229,12 +209,7 @@ namespace PrintService.Common
                     // Polling is paused around the QR lookup and resumed afterwards.
                     isCanRead = false;
 
-                    string qrUrl;
-                    lock (obj)
-                    {
-                        qrUrl = cardReader.GetQrCode(msg, out resultMsg);
-                    }
-
+                    var qrUrl = cardReader.GetQrCode(msg, out resultMsg);
                     // Msg holds a JSON string inside the JSON response, so clients must parse it a
                     // second time. A failed lookup answers with its error instead.
                     response.IsError = string.IsNullOrEmpty(qrUrl);
