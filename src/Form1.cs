@@ -25,9 +25,9 @@ namespace PrintService
 
         private void Form1_Load(object sender, EventArgs e)
         {
-            WebSocketServer server = new WebSocketServer("ws://127.0.0.1:6969", false);
-            server.RestartAfterListenError = true;
-            server.Start(socket =>
+            WebSocketServer printServer = new WebSocketServer("ws://127.0.0.1:6969", false);
+            printServer.RestartAfterListenError = true;
+            printServer.Start(socket =>
             {
                 socket.OnOpen = () =>
                 {
@@ -58,8 +58,8 @@ namespace PrintService
                 };
             });
 
-            WebSocketServer server2 = new WebSocketServer("ws://127.0.0.1:6970", false);
-            server2.RestartAfterListenError = true;
+            WebSocketServer callServer = new WebSocketServer("ws://127.0.0.1:6970", false);
+            callServer.RestartAfterListenError = true;
 
             serialPort1.PortName = "COM3";
             serialPort1.BaudRate = 9600;
@@ -73,7 +73,7 @@ namespace PrintService
             {
                 Logs.Custom("呼叫铃串口", "端口打开错误，请检查串口" + e1.Message);
             }
-            server2.Start(socket =>
+            callServer.Start(socket =>
             {
                 socket.OnOpen = () =>
                 {
@@ -81,17 +81,16 @@ namespace PrintService
                 };
                 socket.OnClose = () =>
                 {
-                    IWebSocketConnection tmp;
-                    callWebSockets.TryRemove(socket.ConnectionInfo.Id, out tmp);
+                    callWebSockets.TryRemove(socket.ConnectionInfo.Id, out _);
                 };
                 socket.OnMessage = message =>
                 {
                 };
             });
 
-            WebSocketServer server3 = new WebSocketServer("ws://127.0.0.1:6971", false);
-            server3.RestartAfterListenError = true;
-            server3.Start(socket =>
+            WebSocketServer cardReaderServer = new WebSocketServer("ws://127.0.0.1:6971", false);
+            cardReaderServer.RestartAfterListenError = true;
+            cardReaderServer.Start(socket =>
             {
                 socket.OnOpen = () =>
                 {
@@ -99,8 +98,7 @@ namespace PrintService
                 };
                 socket.OnClose = () =>
                 {
-                    IWebSocketConnection tmp;
-                    cardReaderClient.WebSockets.TryRemove(socket.ConnectionInfo.Id, out tmp);
+                    cardReaderClient.WebSockets.TryRemove(socket.ConnectionInfo.Id, out _);
                 };
                 socket.OnMessage = message =>
                 {
@@ -120,9 +118,9 @@ namespace PrintService
                 };
             });
 
-            WebSocketServer server4 = new WebSocketServer("ws://127.0.0.1:6972", false);
-            server4.RestartAfterListenError = true;
-            server4.Start(socket =>
+            WebSocketServer doorLockServer = new WebSocketServer("ws://127.0.0.1:6972", false);
+            doorLockServer.RestartAfterListenError = true;
+            doorLockServer.Start(socket =>
             {
                 socket.OnOpen = () =>
                 {
@@ -130,8 +128,7 @@ namespace PrintService
                 };
                 socket.OnClose = () =>
                 {
-                    IWebSocketConnection tmp;
-                    doorLockClient.WebSockets.TryRemove(socket.ConnectionInfo.Id, out tmp);
+                    doorLockClient.WebSockets.TryRemove(socket.ConnectionInfo.Id, out _);
                 };
                 socket.OnMessage = message =>
                 {

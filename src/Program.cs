@@ -16,7 +16,7 @@ namespace PrintService
             {
                 if (!createdNew)
                 {
-                    System.Environment.Exit(1);
+                    Environment.Exit(1);
                 }
 
                 Application.EnableVisualStyles();
