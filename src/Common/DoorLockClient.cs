@@ -146,7 +146,7 @@ namespace PrintService.Common
                         // Malformed JSON is swallowed and ends up as the null-request error below.
                         req = JsonConvert.DeserializeObject<GuestCardReq>(msg);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                     }
 
@@ -187,13 +187,13 @@ namespace PrintService.Common
                     }
 
                     isCanRead = false;
-                    bool isSuccess2;
+                    bool isErased;
                     lock (obj)
                     {
-                        isSuccess2 = doorLockReader.CardErase(out resultMsg);
+                        isErased = doorLockReader.CardErase(out resultMsg);
                     }
 
-                    if (isSuccess2)
+                    if (isErased)
                     {
                         response.IsError = false;
                         response.Msg = "销卡成功";

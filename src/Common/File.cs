@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using System.Windows.Forms;
 
 namespace PrintService.Common
 {
@@ -46,18 +45,18 @@ namespace PrintService.Common
         /// 写到本地文本
         /// </summary>
         /// <param name="fileName">本地文件路径</param>
-        /// <param name="Text">文本内容</param>
-        /// <param name="App">是否追加</param>
-        public static void WriteText(string fileName, string Text, bool App)
+        /// <param name="text">文本内容</param>
+        /// <param name="append">是否追加</param>
+        public static void WriteText(string fileName, string text, bool append)
         {
-            // App true appends and false overwrites. Any write error is silently ignored.
+            // Appends, or overwrites when append is false. Any write error is silently ignored.
             StreamWriter sw = null;
             try
             {
-                sw = new StreamWriter(fileName, App, Encoding.GetEncoding("GB2312"));
-                sw.Write(Text);
+                sw = new StreamWriter(fileName, append, Encoding.GetEncoding("GB2312"));
+                sw.Write(text);
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
