@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using PrintService.Common;
 
 namespace PrintService.Common
 {
@@ -246,7 +245,7 @@ namespace PrintService.Common
                     // is local now. ETime is formatted as given, with no time-zone conversion.
                     string BTime = DateTime.Now.ToString("yyMMddHHmm");
                     string ETime = CheckOutTime.ToString("yyMMddHHmm");
-                    int checkResult = GuestCard(flagUSB, dlsCoID, dai, CardNo, llock, pdoors, BTime, ETime, LockNo,
+                    int checkResult = GuestCard(flagUSB, dlsCoID, CardNo, dai, llock, pdoors, BTime, ETime, LockNo,
                         resultMsg);
                     // The buzzer sounds after every write attempt, whether it succeeded or failed.
                     Buzzer(flagUSB, 50);
